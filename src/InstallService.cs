@@ -215,7 +215,7 @@ public sealed class InstallService
         var windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         var programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         var programFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-        if (target.StartsWith(windows, StringComparison.OrdinalIgnoreCase) || target.StartsWith(programFiles, StringComparison.OrdinalIgnoreCase) || target.StartsWith(programFilesX86, StringComparison.OrdinalIgnoreCase))
+        if (new[] { windows, programFiles, programFilesX86 }.Where(value => !string.IsNullOrWhiteSpace(value.TrimEnd(Path.DirectorySeparatorChar))).Any(value => target.StartsWith(value, StringComparison.OrdinalIgnoreCase)))
             throw new InvalidDataException("禁止安装到Windows或Program Files系统目录");
     }
 
