@@ -126,9 +126,9 @@ public sealed class InstallService
         if (!TryReadInstalledVersion(target, out currentVersion, true)) throw new InvalidDataException("所选非空目录不属于多鸿助手，请选择空目录或正确插件目录");
 
         var current = VersionUtil.Parse(currentVersion);
-        var package = VersionUtil.Parse(release.Version);
-        if (current > package) throw new InvalidDataException($"本机版本 {currentVersion} 高于更新包 {release.Version}，禁止降级");
-        if (current == package && !allowRepair) throw new InvalidDataException("本机已是相同版本");
+        var packageVersion = VersionUtil.Parse(release.Version);
+        if (current > packageVersion) throw new InvalidDataException($"本机版本 {currentVersion} 高于更新包 {release.Version}，禁止降级");
+        if (current == packageVersion && !allowRepair) throw new InvalidDataException("本机已是相同版本");
         return target;
     }
 
